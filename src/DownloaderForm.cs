@@ -31,6 +31,7 @@ namespace BriveNix
                     {
                         await Download(URL2);
                     }
+                    DialogResult = DialogResult.OK;
                 }
                 catch (Exception ex)
                 {

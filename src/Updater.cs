@@ -107,7 +107,7 @@ namespace LordaBex
 
             var downloadResult = DownloadUpdate(url1, url2, setupPath);
 
-            while (!_isProcessing)
+            while (downloadResult && !_isProcessing)
             {
                 Thread.Sleep(100);
             }
@@ -158,7 +158,7 @@ namespace LordaBex
                     };
                     downloader.Closing += DownloaderForm_Closing;
                     downloader.ShowDialog();
-                    return true;
+                    return downloader.DialogResult == DialogResult.OK;
                 }
                 catch (Exception ex)
                 {

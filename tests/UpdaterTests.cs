@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using LordaBex;
 using Xunit;
@@ -64,6 +66,27 @@ namespace Tests
                 Assert.Equal("1.0.0", key?.GetValue("DisplayVersion"));
             }
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "D35644.exe")));
+        }
+
+        [Fact]
+        public void InstallUpdateDoesNotRunStaleSetupWhenDownloadIsCancelled()
+        {
+            SetInstalled("0.9.0");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setup.exe"), Path.Combine(Path.GetTempPath(), "D35644.exe"), true);
+            var stalled = new TcpListener(IPAddress.Loopback, 0);
+            stalled.Start();
+            string url = $"http://127.0.0.1:{((IPEndPoint)stalled.LocalEndpoint).Port}/";
+            Task.Run(async () =>
+            {
+                Form? form;
+                while ((form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible)) == null)
+                {
+                    await Task.Delay(100);
+                }
+                form.BeginInvoke(new Action(form.Close));
+            });
+            Assert.False(Updater.InstallUpdate(url, url));
+            GC.KeepAlive(stalled);
         }
     }
 }
