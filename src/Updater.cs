@@ -4,7 +4,7 @@ using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Threading;
-using System.Windows;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using BriveNix;
 
