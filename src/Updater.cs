@@ -12,7 +12,7 @@ namespace LordaBex
 {
     static class Updater
     {
-        public static bool _isProcessing = false;
+        public static bool _isDownloaderClosed = false;
 
         public static async Task<string?> Check(string url1, string url2)
         {
@@ -102,12 +102,12 @@ namespace LordaBex
 
         public static bool InstallUpdate(string url1, string url2)
         {
-            _isProcessing = false;
+            _isDownloaderClosed = false;
             string setupPath = Path.Combine(Path.GetTempPath(), "D35644.exe");
 
             var downloadResult = DownloadUpdate(url1, url2, setupPath);
 
-            while (downloadResult && !_isProcessing)
+            while (downloadResult && !_isDownloaderClosed)
             {
                 Thread.Sleep(100);
             }
@@ -170,7 +170,7 @@ namespace LordaBex
 
         private static void DownloaderForm_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
-            _isProcessing = true;
+            _isDownloaderClosed = true;
         }
     }
 }
