@@ -146,25 +146,22 @@ namespace LordaBex
 
         static bool DownloadUpdate(string url1, string url2, string setupPath)
         {
-            using (var client = new HttpClient())
+            try
             {
-                try
+                DownloaderForm downloader = new DownloaderForm()
                 {
-                    DownloaderForm downloader = new DownloaderForm()
-                    {
-                        URL1 = url1,
-                        URL2 = url2,
-                        TargetPath = setupPath
-                    };
-                    downloader.Closing += DownloaderForm_Closing;
-                    downloader.ShowDialog();
-                    return downloader.DialogResult == DialogResult.OK;
-                }
-                catch (Exception ex)
-                {
-                    MessageBox.Show(ex.Message, "Error 149");
-                    return false;
-                }
+                    URL1 = url1,
+                    URL2 = url2,
+                    TargetPath = setupPath
+                };
+                downloader.Closing += DownloaderForm_Closing;
+                downloader.ShowDialog();
+                return downloader.DialogResult == DialogResult.OK;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Error 149");
+                return false;
             }
         }
 
